@@ -21,7 +21,7 @@ namespace LsDataAccess
             try
             {
                 string logFileDir = "C:\\QualarexWebHr\\";   //日志保存的路径信息
-                string logFileDirName = "C:\\QualarexWebHr\\";   //日志保存的路径的文件名信息
+                string logFileDirName = "C:\\QualarexWebHr\\".Replace('\\', System.IO.Path.DirectorySeparatorChar);   //日志保存的路径的文件名信息
                 string logFileName = "log.txt";   //在路径下创建的具体的要保存的日志文件
                 string logRecord = DateTime.Now.ToString() + "-->";   //本次写入日志的系统时间信息
 
@@ -109,11 +109,10 @@ namespace LsDataAccess
 		{
 			string sHour,sMinute,sSecond;
 
-			sHour = DateTime.Now.Hour.ToString();
-			// Each part reads DateTime.Now separately, so a call landing on a second or minute
-			// boundary can mix values from two different moments.
-			sSecond = DateTime.Now.Second.ToString();
-			sMinute = DateTime.Now.Minute.ToString();
+			DateTime dtNow = DateTime.Now;	// read once, so every part is of one moment
+			sHour = dtNow.Hour.ToString();
+			sSecond = dtNow.Second.ToString();
+			sMinute = dtNow.Minute.ToString();
 
 			// Zero is included here because hours, minutes and seconds can be 0, unlike months and
 			// days.
