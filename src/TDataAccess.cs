@@ -293,9 +293,9 @@ namespace LsDataAccess
 			bool blConstart = (conPublic.State == ConnectionState.Closed);
 			if (blConstart)	//数据库连接关闭时打开
 				conPublic.Open();
-			// The passed command gets this connection but not the current transaction, so it will
-			// fail while a transaction is open on the same connection.
+			// The passed command gets this connection and the open transaction.
 			aSqlCommand.Connection = conPublic;
+			aSqlCommand.Transaction = tstPublic;
 			
 			try
 			{
@@ -362,8 +362,9 @@ namespace LsDataAccess
 
             try
             {
-                // The adapter is not given the current transaction.
+                // The adapter is given the open transaction.
                 SqlDtadp = new SqlDataAdapter(aCommandText, conPublic);
+                SqlDtadp.SelectCommand.Transaction = tstPublic;
                 ds = new DataSet();
                 SqlDtadp.Fill(ds);
                 return ds;
