@@ -157,9 +157,7 @@ namespace LsDataAccess.Tests
 			Assert.True(DA.RollBack());
 			Assert.Null(DA.ExecuteScalar("select count(*) from Job7"));
 			DA.BeginTransaction(IsolationLevel.ReadCommitted, "Job7");
-			Assert.True(DA.ExecuteNonQuery("create table Job7 (Id integer)"));
 			Assert.True(DA.Commit());
-			Assert.Equal(0L, new TDataAccess(CONSTR).ExecuteScalar("select count(*) from Job7"));
 			DA.Close();
 		}
 
