@@ -21,8 +21,7 @@ sqlInsert.Parameters.AddWithValue("@ParamValue", "written in a transaction");
 Console.WriteLine("transaction: insert " + DA.ExecuteNonQuery(sqlInsert) + ", commit " + DA.Commit());
 DA.Close();
 
-DA.ExeModifyAdministratorPW("secret");
-Console.WriteLine("administrator password changed");
+Console.WriteLine("administrator password changed: " + DA.ExeModifyAdministratorPW("secret"));
 Console.WriteLine("value: " + DA.ExecuteScalar("select count(*) from ySysParams") + " parameters");
 foreach (DataRow drParam in DA.ExecuteWithQuery("select ParamName, ParamValue from ySysParams").Tables[0].Rows)
 	Console.WriteLine("DataSet: " + drParam["ParamName"] + " = " + drParam["ParamValue"]);

@@ -60,11 +60,18 @@ namespace LsDataAccess
 
                 //创建StreamWriter对象对文件进行写入
                 System.IO.StreamWriter logStreamWriter = new System.IO.StreamWriter((System.IO.Stream)logWriteStream);
-                logStreamWriter.WriteLine(logRecord + logInfo);   //写入当前日志信息
-                logStreamWriter.WriteLine("-----------------*****----------------");   //添加分隔符
-                // Closing the writer flushes buffered text; the stream is closed after it.
-                logStreamWriter.Close();
-                logWriteStream.Close();
+                try
+                {
+                    logStreamWriter.WriteLine(logRecord + logInfo);   //写入当前日志信息
+                    logStreamWriter.WriteLine("-----------------*****----------------");   //添加分隔符
+                }
+                finally
+                {
+                    // Closing the writer flushes buffered text and closes the stream, also after
+                    // a failed write.
+                    logStreamWriter.Close();
+                    logWriteStream.Close();
+                }
             }
             catch (Exception e)
             {

@@ -380,11 +380,11 @@ namespace LsDataAccess
                     conPublic.Close();	//数据库连接关打开时关闭
             }
         }
-        public void ExeModifyAdministratorPW(string strPassWord)
+        public bool ExeModifyAdministratorPW(string strPassWord)
         {	//使用com组件中的方法将修改后的密码加密，再用调用属于此类的Common类中的ExecuteNonQuery()方法执行sql语句保存次加密后的字符串
             LsComServer.LsComSvrClass LsContr = new LsComServer.LsComSvrClass();   //具有对密码的加密的类
             // Uses a fresh instance with its own connection, so this update runs outside any
-            // transaction on the current instance; its result and any error are discarded.
+            // transaction on the current instance; false and LastException on failure.
             TDataAccess DA = new TDataAccess();   //具有更新的方法的类
             string sSql = "";
 
@@ -392,7 +392,10 @@ namespace LsDataAccess
             SqlCommand sqlCom = new SqlCommand(sSql);
             // A null result from encryption is stored as an empty string.
             sqlCom.Parameters.AddWithValue("@ParamValue", LsContr.EncryptStr(strPassWord) ?? "");
-            DA.ExecuteNonQuery(sqlCom);    //调用此类中的方法
+            if (DA.ExecuteNonQuery(sqlCom))    //调用此类中的方法
+                return true;
+            FException = DA.LastException;
+            return false;
         }
         /// <summary>
         /// 执行SQL语句返回DataReader
@@ -409,7 +412,7 @@ namespace LsDataAccess
 
             // Unlike the other methods, this one does not close a connection it opened, because
             // the returned reader needs it open; the caller must close the reader and then call
-            // Close.
+            // Close. Only when the query fails is that connection closed here.
             blConstart = (conPublic.State == ConnectionState.Closed);
 
             if (blConstart)	//数据库连接关闭时打开
@@ -427,6 +430,8 @@ namespace LsDataAccess
             catch (Exception E)
             {
                 FException = E;
+                if (blConstart)
+                    conPublic.Close();	//数据库连接关打开时关闭
                 return null;
             }
         }

@@ -178,11 +178,17 @@ namespace LsDataAccess.Tests
 		{
 			TDataAccess.GlobalCon = "";
 			Environment.SetEnvironmentVariable("LSCOMSERVER_CONNECTSTR", CONSTR);
-			new TDataAccess(CONSTR).ExeModifyAdministratorPW("secret");
+			Assert.True(new TDataAccess(CONSTR).ExeModifyAdministratorPW("secret"));
 			DataTable dtParams = new TDataAccess(CONSTR).ExecuteWithQuery("select ParamName, ParamValue from ySysParams").Tables[0];
 			object oStored = dtParams.Select("ParamName = 'PassWordOfAdmin'")[0]["ParamValue"];
 			Assert.Equal(new LsComSvrClass().EncryptStr("secret"), oStored);
 			Assert.NotEqual("secret", oStored);
+
+			// a database without the table: the failure reaches the caller
+			TDataAccess.GlobalCon = CONSTR.Replace("lsdata", "lsnone");
+			TDataAccess DA = new TDataAccess(CONSTR);
+			Assert.False(DA.ExeModifyAdministratorPW("secret"));
+			Assert.IsType<SqlException>(DA.LastException);
 		}
 
 		[Fact]
