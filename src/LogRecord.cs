@@ -21,7 +21,7 @@ namespace LsDataAccess
             try
             {
                 string logFileDir = "C:\\QualarexWebHr\\";   //日志保存的路径信息
-                string logFileDirName = "C:\\QualarexWebHr\\".Replace('\\', System.IO.Path.DirectorySeparatorChar);   //日志保存的路径的文件名信息
+                string logFileDirName = logFileDir.Replace('\\', System.IO.Path.DirectorySeparatorChar);   //日志保存的路径的文件名信息
                 string logFileName = "log.txt";   //在路径下创建的具体的要保存的日志文件
                 string logRecord = DateTime.Now.ToString() + "-->";   //本次写入日志的系统时间信息
 
@@ -59,7 +59,7 @@ namespace LsDataAccess
                 }
 
                 //创建StreamWriter对象对文件进行写入
-                System.IO.StreamWriter logStreamWriter = new System.IO.StreamWriter((System.IO.Stream)logWriteStream);
+                System.IO.StreamWriter logStreamWriter = new System.IO.StreamWriter(logWriteStream);
                 try
                 {
                     logStreamWriter.WriteLine(logRecord + logInfo);   //写入当前日志信息
