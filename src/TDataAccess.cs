@@ -18,11 +18,11 @@ namespace LsDataAccess
 	{
         //{{{-------------------------数据连接相关------------------------}}}
         private readonly string ERROR_INFORMATION = "LsDataAccess.";
+        static public int MaxOnlineUsers = 0;
         /// <summary>
         /// Shared by every instance; once filled, the connection string is reused for the life of
         /// the process.
         /// </summary>
-        static public int MaxOnlineUsers = 0;
         static public string GlobalCon = "";
 
         private SqlTransaction tstPublic;
