@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LsDataAccess.Tests
 {
-	// Job 11: LogRecord writes under the folder that its code names, relative to the working
+	// LogRecord writes under the folder that its code names, relative to the working
 	// folder on this OS; the tests find it as the one folder under "C:".
 	public class LogRecordTests
 	{

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace LsDataAccess.Tests
 {
-	// Jobs 1 to 10, through TDataAccess on the SQL Server stand-in, started once on a free loopback
+	// Every job of TDataAccess, on the SQL Server stand-in, started once on a free loopback
 	// port with fresh databases; the tests of this class run one after another.
 	public class TDataAccessTests
 	{
@@ -50,7 +50,7 @@ namespace LsDataAccess.Tests
 		}
 
 		[Fact]
-		public void Job1_ConnectStringComesFromTheComHelperOnce()
+		public void ConnectStringComesFromTheComHelperOnce()
 		{
 			TDataAccess.GlobalCon = "";
 			Environment.SetEnvironmentVariable("LSCOMSERVER_CONNECTSTR", CONSTR);
@@ -68,7 +68,7 @@ namespace LsDataAccess.Tests
 		}
 
 		[Fact]
-		public void Job2_GivenConnectStringNeedsNoSetting()
+		public void GivenConnectStringNeedsNoSetting()
 		{
 			Environment.SetEnvironmentVariable("LSCOMSERVER_CONNECTSTR", null);
 			TDataAccess DA = new TDataAccess(CONSTR);
@@ -78,12 +78,12 @@ namespace LsDataAccess.Tests
 		}
 
 		[Fact]
-		public void Job3_ExecuteNonQuery()
+		public void ExecuteNonQuery()
 		{
 			TDataAccess DA = new TDataAccess(CONSTR);
-			Assert.True(DA.ExecuteNonQuery("create table Job3 (Id integer)"));
+			Assert.True(DA.ExecuteNonQuery("create table NonQuery (Id integer)"));
 			long lBefore = (long)CountParams();
-			Assert.True(DA.ExecuteNonQuery(InsertParam("Job3")));
+			Assert.True(DA.ExecuteNonQuery(InsertParam("NonQuery")));
 			Assert.Equal(lBefore + 1, CountParams());
 
 			Assert.False(DA.ExecuteNonQuery("insert into NoSuchTable values (1)"));
@@ -92,19 +92,19 @@ namespace LsDataAccess.Tests
 			Assert.Same(eBad, DA.LastException);	// never cleared
 
 			// a temp table lives as long as the connection: the call closes what it opened
-			Assert.True(DA.ExecuteNonQuery("create temp table Job3Temp (Id integer)"));
-			Assert.Null(DA.ExecuteScalar("select count(*) from Job3Temp"));
+			Assert.True(DA.ExecuteNonQuery("create temp table NonQueryTemp (Id integer)"));
+			Assert.Null(DA.ExecuteScalar("select count(*) from NonQueryTemp"));
 			DA.Open();
-			Assert.True(DA.ExecuteNonQuery("create temp table Job3Temp (Id integer)"));
-			Assert.Equal(0L, DA.ExecuteScalar("select count(*) from Job3Temp"));
+			Assert.True(DA.ExecuteNonQuery("create temp table NonQueryTemp (Id integer)"));
+			Assert.Equal(0L, DA.ExecuteScalar("select count(*) from NonQueryTemp"));
 			DA.Close();
 		}
 
 		[Fact]
-		public void Job4_ExecuteScalar()
+		public void ExecuteScalar()
 		{
 			TDataAccess DA = new TDataAccess(CONSTR);
-			// the tests' own rows are named Job..., before PassWordOfAdmin
+			// the tests' own rows sort before PassWordOfAdmin
 			Assert.Equal("PassWordOfAdmin", DA.ExecuteScalar("select ParamName from ySysParams order by ParamName desc"));
 			Assert.Null(DA.ExecuteScalar("select ParamName from ySysParams where 1 = 0"));
 			Assert.Null(DA.LastException);
@@ -113,7 +113,7 @@ namespace LsDataAccess.Tests
 		}
 
 		[Fact]
-		public void Job5_ExecuteWithQuery()
+		public void ExecuteWithQuery()
 		{
 			TDataAccess DA = new TDataAccess(CONSTR);
 			DataSet ds = DA.ExecuteWithQuery("select ParamName, ParamValue from ySysParams");
@@ -123,7 +123,7 @@ namespace LsDataAccess.Tests
 		}
 
 		[Fact]
-		public void Job6_ExecuteReaderKeepsTheConnectionOpenUntilClose()
+		public void ExecuteReaderKeepsTheConnectionOpenUntilClose()
 		{
 			TDataAccess DA = new TDataAccess(CONSTR);
 			SqlDataReader rdr = DA.ExecuteReader("select ParamName from ySysParams");
@@ -134,7 +134,7 @@ namespace LsDataAccess.Tests
 		}
 
 		[Fact]
-		public void Job7_LaterCallsRunInsideTheTransaction()
+		public void LaterCallsRunInsideTheTransaction()
 		{
 			TDataAccess DA = new TDataAccess(CONSTR);
 			Assert.False(DA.Commit());
@@ -142,27 +142,27 @@ namespace LsDataAccess.Tests
 
 			long lBefore = (long)CountParams();
 			DA.BeginTransaction();
-			Assert.True(DA.ExecuteNonQuery(InsertParam("Job7a")));
+			Assert.True(DA.ExecuteNonQuery(InsertParam("Aborted")));
 			Assert.Equal(lBefore + 1, DA.ExecuteWithQuery("select ParamName from ySysParams").Tables[0].Rows.Count);
 			Assert.True(DA.RollBack());
 			Assert.Equal(lBefore, CountParams());
 
 			DA.BeginTransaction(IsolationLevel.Serializable);
-			Assert.True(DA.ExecuteNonQuery(InsertParam("Job7b")));
+			Assert.True(DA.ExecuteNonQuery(InsertParam("Committed")));
 			Assert.True(DA.Commit());
 			Assert.Equal(lBefore + 1, CountParams());
 
-			DA.BeginTransaction("Job7");
-			Assert.True(DA.ExecuteNonQuery("create table Job7 (Id integer)"));
+			DA.BeginTransaction("Named");
+			Assert.True(DA.ExecuteNonQuery("create table Named (Id integer)"));
 			Assert.True(DA.RollBack());
-			Assert.Null(DA.ExecuteScalar("select count(*) from Job7"));
-			DA.BeginTransaction(IsolationLevel.ReadCommitted, "Job7");
+			Assert.Null(DA.ExecuteScalar("select count(*) from Named"));
+			DA.BeginTransaction(IsolationLevel.ReadCommitted, "Named");
 			Assert.True(DA.Commit());
 			DA.Close();
 		}
 
 		[Fact]
-		public void Job8_ChangeDatabase()
+		public void ChangeDatabase()
 		{
 			TDataAccess DA = new TDataAccess(CONSTR);
 			Assert.True(DA.ChangeDatabase("lsother"));
@@ -174,7 +174,7 @@ namespace LsDataAccess.Tests
 		}
 
 		[Fact]
-		public void Job9_AdministratorPasswordIsStoredEncrypted()
+		public void AdministratorPasswordIsStoredEncrypted()
 		{
 			TDataAccess.GlobalCon = "";
 			Environment.SetEnvironmentVariable("LSCOMSERVER_CONNECTSTR", CONSTR);
@@ -192,7 +192,7 @@ namespace LsDataAccess.Tests
 		}
 
 		[Fact]
-		public void Job10_LicenceCallIsRefused()
+		public void LicenceCallIsRefused()
 		{
 			Assert.Equal(0, new TDataAccess(CONSTR).Method4("any key"));
 		}
